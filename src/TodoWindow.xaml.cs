@@ -410,6 +410,8 @@ namespace SaaS.BrateZo.WinLocal
 
         private void tbEdit_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            // Handled keeps the click from bubbling to the card and toggling the item.
+            e.Handled = true;
             var tb = (TextBlock)sender;
             // Tag is bound to the item's Id in the card template.
             var id = tb.Tag.ToString();
@@ -458,6 +460,8 @@ namespace SaaS.BrateZo.WinLocal
 
         private void tbDelete_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            // Handled keeps the click from bubbling to the card and toggling the item.
+            e.Handled = true;
             var tb = (TextBlock)sender;
             var id = tb.Tag.ToString();
 
@@ -544,6 +548,10 @@ namespace SaaS.BrateZo.WinLocal
                 {
                     return;
                 }
+
+                // 点击卡片其他位置时，与点击复选框一样切换完成状态
+                chkCompleted.IsChecked = chkCompleted.IsChecked != true;
+                chkCompleted_Click(chkCompleted, e);
             }
         }
     }
