@@ -42,7 +42,7 @@ namespace MahApps.Metro.Controls
             get
             {
                 TimeSpan time;
-                if (_datePicker.SelectedDate == null || !TimeSpan.TryParse(_timeBox.Text, _culture, out time))
+                if (_datePicker.SelectedDate == null || !TimeSpan.TryParseExact(_timeBox.Text.Trim(), @"h\:mm", _culture, out time))
                 {
                     return null;
                 }
