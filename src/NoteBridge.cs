@@ -1131,29 +1131,40 @@ namespace SaaS.BrateZo.WinLocal
 
             // Every store is emptied before its records are reloaded, including stores missing
             // from the backup, so a partial backup clears the rest. History is cleared but never
-            // restored, because ExportAll leaves it out.
-            foreach (var store in AllStores)
+            // restored, because ExportAll leaves it out. A record that Save refuses rolls the whole
+            // import back, so the stores are left as they were.
+            Database.BeginTrans();
+            try
             {
-                var collection = Database.GetCollection(store);
-                collection.DeleteAll();
-                if (string.Equals(store, HistoryStore, StringComparison.Ordinal))
+                foreach (var store in AllStores)
                 {
-                    continue;
+                    var collection = Database.GetCollection(store);
+                    collection.DeleteAll();
+                    if (string.Equals(store, HistoryStore, StringComparison.Ordinal))
+                    {
+                        continue;
+                    }
+                    var records = data[store] as JArray;
+                    if (records == null)
+                    {
+                        continue;
+                    }
+                    foreach (var item in records.OfType<JObject>())
+                    {
+                        // Going through Save rebuilds the index columns. Content stores find no
+                        // existing record here, so the import creates no history versions.
+                        Save(store, item);
+                    }
                 }
-                var records = data[store] as JArray;
-                if (records == null)
-                {
-                    continue;
-                }
-                foreach (var item in records.OfType<JObject>())
-                {
-                    // Going through Save rebuilds the index columns. Content stores find no
-                    // existing record here, so the import creates no history versions.
-                    Save(store, item);
-                }
+                // Removing the cursor makes the next cleanup a full pass over the rebuilt history.
+                Database.GetCollection(HistoryCleanupStore).Delete(new BsonValue(HistoryCleanupDocumentId));
+                Database.Commit();
             }
-            // Removing the cursor makes the next cleanup a full pass over the rebuilt history.
-            Database.GetCollection(HistoryCleanupStore).Delete(new BsonValue(HistoryCleanupDocumentId));
+            catch
+            {
+                Database.Rollback();
+                throw;
+            }
         }
 
         private static BsonValue ToBson(JToken token)

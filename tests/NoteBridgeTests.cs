@@ -255,6 +255,11 @@ namespace SaaS.BrateZo.WinLocal.Tests
             var refused = Call("importall", new { data = new[] { 1 } });
             Assert.False(refused.Value<bool>("ok"));
             Assert.Single((JArray)Data("getall", new { store = "markdown" }));
+
+            Put("menus", new { name = "留" });
+            var broken = Call("importall", new { data = new { menus = new object[0], articles = new[] { new { content = "无主键" } } } });
+            Assert.False(broken.Value<bool>("ok"));
+            Assert.Single((JArray)Data("getall", new { store = "menus" }));
         }
     }
 
