@@ -57,13 +57,13 @@ namespace SaaS.BrateZo.WinLocal
             }
             else if (!IsInMonth)
             {
-                // FontWeight is left unchanged in the last two branches, so a cell that was once
-                // selected or today keeps its heavier weight until something resets it.
+                FontWeight = FontWeights.Normal;
                 ForegroundColor = new SolidColorBrush(Color.FromRgb(174, 174, 178));
                 BackgroundColor = Brushes.Transparent;
             }
             else
             {
+                FontWeight = FontWeights.Normal;
                 ForegroundColor = new SolidColorBrush(Color.FromRgb(28, 28, 30));
                 BackgroundColor = Brushes.Transparent;
             }

@@ -317,7 +317,7 @@ namespace SaaS.BrateZo.WinLocal
                 .OrderByDescending(p => p.IsCompleted)
                 .ThenByDescending(p => p.LastTriggerTime.HasValue)
                 .ThenByDescending(p => p.LastTriggerTime ?? DateTime.MinValue)
-                .ThenBy(p => p.ScheduleTime.HasValue)
+                .ThenByDescending(p => p.ScheduleTime.HasValue)
                 .ThenBy(p => p.ScheduleTime ?? DateTime.MaxValue)
                 .ToList();
 
@@ -337,6 +337,7 @@ namespace SaaS.BrateZo.WinLocal
 
             // 重新加载日历以更新待办统计
             LoadCalendar();
+            UpdateDateInfo();
         }
 
         void InitTodos()
