@@ -170,9 +170,8 @@ namespace SaaS.BrateZo.WinLocal
         private void SelectDate(DateTime date)
         {
             _selectedDate = date.Date;
-            UpdateDateInfo();
-            // RefreshTodos ends by reloading the calendar, which is what applies the new selection
-            // highlight.
+            // RefreshTodos ends by reloading the calendar and the date panel, which is what applies
+            // the new selection.
             RefreshTodos();
         }
 
@@ -375,7 +374,6 @@ namespace SaaS.BrateZo.WinLocal
         private void btnShowAll_Click(object sender, RoutedEventArgs e)
         {
             _selectedDate = null;
-            UpdateDateInfo();
             RefreshTodos();
         }
 
