@@ -261,11 +261,10 @@ namespace SaaS.BrateZo.WinLocal
             settings.CefCommandLineArgs.Add("disable-features", "SpellCheck");
 
             // 启用多线程执行
-            CefSharp.CefSharpSettings.ConcurrentTaskExecution = true;
+            CefSharpSettings.ConcurrentTaskExecution = true;
 
             // 执行初始化
             Cef.Initialize(settings);
         }
-}
-
+    }
 }
