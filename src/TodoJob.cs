@@ -63,7 +63,7 @@ namespace SaaS.BrateZo.WinLocal
                     }
                 });
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Exceptions are swallowed and only written to debug output, so a failed firing is
                 // not rethrown to the scheduler.

@@ -189,7 +189,7 @@ namespace SaaS.BrateZo.WinLocal
                 var selectedDate = _selectedDate.Value;
                 // The culture is given explicitly so the weekday (dddd) is written in Chinese
                 // whatever the system culture is.
-                lbSelectedDate.Text = selectedDate.ToString("yyyy年M月d日 dddd", new System.Globalization.CultureInfo("zh-CN"));
+                lbSelectedDate.Text = selectedDate.ToString("yyyy年M月d日 dddd", new CultureInfo("zh-CN"));
 
                 // 统计该日期的待办数量
                 var allTodos = GetAllTodos();
@@ -521,7 +521,7 @@ namespace SaaS.BrateZo.WinLocal
                 LastTriggerTime = item.LastTriggerTime,
                 CreateTime = item.CreateTime,
                 UpdateTime = DateTime.Now
-            }); ;
+            });
 
             RefreshTodos();
             
